@@ -81,7 +81,7 @@ public static class CliConfigClient
             CliClientId: parsed.CliClientId,
             CliPolicyId: parsed.CliPolicyId,
             ApiScope: parsed.ApiScope,
-            DiscoveredBaseUrl: baseUrl);
+            PortalBaseUrl: baseUrl);
     }
 
     private static string BuildErrorMessage(string url, HttpResponseMessage response, string body)

@@ -1,5 +1,3 @@
-using QuaveLio.Cli.ApiClient;
-
 namespace QuaveLio.Cli.Auth;
 
 /// <summary>

@@ -12,6 +12,7 @@ public class SkillCommands
     private const string ResourcePrefix = "QuaveLio.Cli.Skills.";
     private const string ResourceSuffix = ".md";
 
+    [ConsoleAppFramework.Command("skill list")]
     public void SkillList()
     {
         var names = EnumerateSkillNames().ToList();
@@ -28,6 +29,7 @@ public class SkillCommands
         }
     }
 
+    [ConsoleAppFramework.Command("skill export")]
     public void SkillExport(string name, string? @out = null, bool force = false)
     {
         if (string.IsNullOrWhiteSpace(name))

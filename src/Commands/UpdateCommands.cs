@@ -12,7 +12,7 @@ public class UpdateCommands
     public async Task Update(bool install = false, CancellationToken ct = default)
     {
         var checker = UpdateChecker.CreateDefault(TimeSpan.FromSeconds(10));
-        var result = await checker.CheckAsync(forceRefresh: true, ct: ct);
+        var result = await checker.CheckAsync(manual: true, ct: ct);
 
         if (!install)
         {

@@ -30,10 +30,10 @@ internal sealed class SetupWorkflow
     }
 
     /// <summary>
-    /// Confidential-login retry is turned off here, so setup fails on the first sign-in error.
+    /// Sign-in does not mark the portal last used; setup does that itself once the ping succeeds.
     /// </summary>
     public static SetupWorkflow CreateDefault() => new(
-        (address, ct) => LoginFlow.SignInInteractiveAsync(address, ct, retryConfidentialLogin: false),
+        (address, ct) => LoginFlow.SignInInteractiveAsync(address, ct, markLastUsed: false),
         CliEndpointVerifier.PingAsync,
         Console.Out,
         Console.Error);
