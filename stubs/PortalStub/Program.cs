@@ -54,8 +54,9 @@ if (options.TryGetValue("proxy-port", out var proxyPort))
     _ = RelayAsync(int.Parse(proxyPort), port);
 }
 
+app.Start();
 Console.WriteLine($"Portal stand-in listening on https://localhost:{port}");
-app.Run();
+app.WaitForShutdown();
 
 static X509Certificate2 CreateCertificate()
 {
