@@ -95,7 +95,11 @@ internal sealed class Stub : IDisposable
         start.Environment["NO_PROXY"] = "localhost,127.0.0.1";
         start.Environment["PELVORA_CLI_NO_UPDATE_CHECK"] = "1";
         start.Environment.Remove("SUDO_USER");
-        foreach (var (key, value) in env) start.Environment[key] = value;
+        foreach (var (key, value) in env)
+        {
+            if (value is null) start.Environment.Remove(key);
+            else start.Environment[key] = value;
+        }
 
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
