@@ -22,6 +22,8 @@ internal sealed class PortalState
     public PortalState(string dataFile)
     {
         _data = JsonSerializer.Deserialize<StubData>(File.ReadAllText(dataFile), JsonSerializerOptions.Web)!;
+        // .xls workbooks use legacy code pages, which .NET serves only once this provider is registered.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
     }
 
     public static IResult Error(int status, string code, string message) =>
@@ -198,7 +200,6 @@ internal sealed class PortalState
         var rows = new List<object?[]>();
         try
         {
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             using var reader = ExcelReaderFactory.CreateReader(workbook);
             while (reader.Read())
                 rows.Add(Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue).ToArray());
