@@ -73,9 +73,10 @@ internal static class BatchInputParser
             {
                 PortfolioMetricValueBatchItemModel item = new();
 
-                // metricId must be a JSON number that fits Int32; 1.5 or 3000000000 fails
-                // TryGetInt32 and rejects the whole batch.
-                if (!element.TryGetProperty("metricId", out JsonElement metricIdElement)
+                // Each item must be an object whose metricId is a JSON number that fits Int32;
+                // a bare number, 1.5 or 3000000000 rejects the whole batch.
+                if (element.ValueKind != JsonValueKind.Object
+                    || !element.TryGetProperty("metricId", out JsonElement metricIdElement)
                     || metricIdElement.ValueKind != JsonValueKind.Number
                     || !metricIdElement.TryGetInt32(out int metricId))
                 {
@@ -100,7 +101,7 @@ internal static class BatchInputParser
                     && valueElement.ValueKind == JsonValueKind.Number)
                 {
                     // GetDecimal throws FormatException when the number exceeds decimal range;
-                    // only JsonException is caught below.
+                    // it is caught below with JsonException.
                     item.Value = valueElement.GetDecimal();
                 }
 
@@ -121,7 +122,7 @@ internal static class BatchInputParser
 
             return new Result(true, items, scenario, dryRun, null, null);
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or FormatException)
         {
             return Error("invalid_input", "Could not parse batch input: " + ex.Message);
         }

@@ -151,6 +151,8 @@ public sealed class PortfolioJobTests(PortalFixture portal)
         Assert.Equal("Each item requires a numeric `metricId`.", BatchInputParser.Parse("""[ { "metricId": "101", "date": "2026-01-31" } ]""").ErrorMessage);
         Assert.Equal("Item metricId=101: `date` must be yyyy-MM-dd.", BatchInputParser.Parse("""[ { "metricId": 101, "date": "2026-1-31" } ]""").ErrorMessage);
         Assert.StartsWith("Could not parse batch input: ", BatchInputParser.Parse("[ { ").ErrorMessage);
+        Assert.Equal("Each item requires a numeric `metricId`.", BatchInputParser.Parse("[ 101 ]").ErrorMessage);
+        Assert.StartsWith("Could not parse batch input: ", BatchInputParser.Parse("""[ { "metricId": 101, "date": "2026-01-31", "value": 1e30 } ]""").ErrorMessage);
 
         var parsed = BatchInputParser.Parse("""{ "scenarioDescription": "Budget", "dryRun": true, "items": [ { "metricId": 101, "date": "2026-01-31", "value": "5" } ] }""");
         Assert.True(parsed.Success && parsed.DryRunOverride);
