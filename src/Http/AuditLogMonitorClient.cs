@@ -130,7 +130,7 @@ internal static class PipelineClient
         return await ReadResponseAsync<T>(response, ct);
     }
 
-    private static async Task<PortalApiResult<T>> ReadResponseAsync<T>(HttpResponseMessage response, CancellationToken ct)
+    internal static async Task<PortalApiResult<T>> ReadResponseAsync<T>(HttpResponseMessage response, CancellationToken ct)
     {
         // The body is read once as a string so the same text can feed both the success value and
         // the error envelope.

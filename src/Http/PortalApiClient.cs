@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Text.Json;
 using QuaveLio.Cli.Auth;
 using QuaveLio.Cli.Runtime;
 
@@ -12,8 +11,6 @@ namespace QuaveLio.Cli.Http;
 /// </summary>
 internal sealed class PortalApiClient : IDisposable
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
-
     private readonly HttpClient _http;
 
     public PortalApiClient(TenantConfig tenant, string accessToken)
@@ -29,30 +26,6 @@ internal sealed class PortalApiClient : IDisposable
         _http.PostAsync(path, content, ct);
 
     public void Dispose() => _http.Dispose();
-
-    /// <summary>
-    /// Reads a reply into a result: the value for a 2xx reply with a body, the error envelope
-    /// whenever the body holds one.
-    /// </summary>
-    public static async Task<PortalApiResult<T>> ReadResultAsync<T>(HttpResponseMessage response, CancellationToken ct)
-    {
-        var body = await response.Content.ReadAsStringAsync(ct);
-        var value = response.IsSuccessStatusCode && !string.IsNullOrWhiteSpace(body)
-            ? JsonSerializer.Deserialize<T>(body, JsonOptions)
-            : default;
-
-        CliApiError? error = null;
-        try
-        {
-            error = string.IsNullOrWhiteSpace(body) ? null : JsonSerializer.Deserialize<CliApiErrorEnvelope>(body, JsonOptions)?.Error;
-        }
-        catch (JsonException)
-        {
-        }
-
-        return new PortalApiResult<T>(
-            response.StatusCode, response.ReasonPhrase ?? string.Empty, body, response.IsSuccessStatusCode, value, error);
-    }
 }
 
 internal sealed record PortalApiResult<T>(

@@ -106,7 +106,7 @@ internal static class PortfolioMetricUploadClient
     {
         using var api = new PortalApiClient(tenant, accessToken);
         using var response = await api.GetAsync(path, ct);
-        return await PortalApiClient.ReadResultAsync<T>(response, ct);
+        return await PipelineClient.ReadResponseAsync<T>(response, ct);
     }
 
     private static async Task<PortalApiResult<T>> PostAsync<T>(
@@ -116,7 +116,7 @@ internal static class PortfolioMetricUploadClient
         using (content)
         {
             using var response = await api.PostAsync(path, content, ct);
-            return await PortalApiClient.ReadResultAsync<T>(response, ct);
+            return await PipelineClient.ReadResponseAsync<T>(response, ct);
         }
     }
 }
