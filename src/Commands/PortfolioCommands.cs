@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using QuaveLio.Cli.Http;
 using QuaveLio.Cli.Runtime;
 

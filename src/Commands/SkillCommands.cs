@@ -1,7 +1,5 @@
 namespace QuaveLio.Cli.Commands;
 
-using System.Reflection;
-
 /// <summary>
 /// Lists and exports markdown guidance embedded as manifest resources named
 /// "QuaveLio.Cli.Skills.&lt;name&gt;.md". Exit codes: 1 none embedded, 2 bad or unknown name, 3

@@ -1,6 +1,5 @@
 using QuaveLio.Cli.Auth;
 using QuaveLio.Cli.Http;
-using QuaveLio.Cli.Runtime;
 
 namespace QuaveLio.Cli.Setup;
 

@@ -1,9 +1,3 @@
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using QuaveLio.Cli.Http;
 using QuaveLio.Cli.Runtime;
 
 namespace QuaveLio.Cli.Updates;

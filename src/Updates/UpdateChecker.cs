@@ -1,4 +1,3 @@
-using System.Text.Json;
 using QuaveLio.Cli.Runtime;
 
 namespace QuaveLio.Cli.Updates;
