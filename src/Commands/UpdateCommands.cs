@@ -37,8 +37,8 @@ public class UpdateCommands
         // A separate client with a five-minute timeout, since the check above uses ten seconds.
         var http = CliHttpClientFactory.CreateAnonymous(TimeSpan.FromMinutes(5));
         var installer = new ReleaseInstaller(new ReleaseManifestClient(http), Console.Out, Console.Error);
-        var code = await installer.InstallAsync(manifest, ct);
-        if (code != 0)
+        var installResult = await installer.InstallAsync(manifest, ct);
+        if (installResult != InstallResult.Launched)
         {
             Environment.ExitCode = 1;
         }
