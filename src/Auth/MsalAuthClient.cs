@@ -30,12 +30,11 @@ public sealed class MsalAuthClient
             + tenant.Domain.Replace("b2clogin.com", "onmicrosoft.com")
             + "/" + tenant.CliPolicyId;
 
-        var msalBuilder = PublicClientApplicationBuilder
+        var app = PublicClientApplicationBuilder
             .Create(tenant.CliClientId)
             .WithB2CAuthority(authority)
-            .WithRedirectUri("http://localhost");
-
-        var app = msalBuilder.Build();
+            .WithRedirectUri("http://localhost")
+            .Build();
 
         // The token cache is keyed by the profile key, so each portal gets its own cache and
         // signing out of one leaves the others intact.
@@ -48,7 +47,7 @@ public sealed class MsalAuthClient
     public async Task<AuthenticationResult?> AcquireTokenInteractiveAsync(CancellationToken ct)
     {
         var scopes = new[] { _tenant.ApiScope, "openid", "offline_access" };
-        var result = await _app
+        return await _app
             .AcquireTokenInteractive(scopes)
             .WithSystemWebViewOptions(new SystemWebViewOptions
             {
@@ -56,7 +55,6 @@ public sealed class MsalAuthClient
                 HtmlMessageError = "<html><body style=\"font-family:sans-serif;padding:2rem\"><h2>Sign-in failed.</h2><p>See the terminal for details.</p></body></html>"
             })
             .ExecuteAsync(ct);
-        return result;
     }
 
     public async Task<AuthenticationResult?> AcquireTokenSilentAsync(CancellationToken ct)
