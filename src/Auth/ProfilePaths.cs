@@ -7,7 +7,7 @@ namespace QuaveLio.Cli.Auth;
 /// live under {root}/profiles/.
 ///
 /// The root is platform-specific:
-///   Windows: %LOCALAPPDATA%\vcb-cli (not a roaming dir, so token caches don't follow the user across machines)
+///   Windows: %LOCALAPPDATA%\pelvora-cli (not a roaming dir, so token caches don't follow the user across machines)
 ///   macOS:   ~/Library/Application Support/pelvora-cli
 ///   Linux:   $XDG_CONFIG_HOME/pelvora-cli (~/.config/pelvora-cli when $XDG_CONFIG_HOME is unset)
 ///
