@@ -119,7 +119,7 @@ internal static class PipelineClient
         return await ReadResponseAsync<PipelineRunResponse>(response, ct);
     }
 
-    private static async Task<PortalApiResult<T>> GetAsync<T>(
+    internal static async Task<PortalApiResult<T>> GetAsync<T>(
         TenantConfig tenant,
         string accessToken,
         string relativePath,

@@ -13,20 +13,20 @@ internal static class PortfolioMetricUploadClient
     public static Task<PortalApiResult<List<PortfolioCompanyResponse>>> GetPortfolioCompaniesAsync(
         TenantConfig tenant, string accessToken, CancellationToken ct)
     {
-        return GetAsync<List<PortfolioCompanyResponse>>(tenant, accessToken, CliApiRoutes.PortfolioCompanies, ct);
+        return PipelineClient.GetAsync<List<PortfolioCompanyResponse>>(tenant, accessToken, CliApiRoutes.PortfolioCompanies, ct);
     }
 
     public static Task<PortalApiResult<List<PortfolioMetricDefinitionResponse>>> GetAssignedMetricDefinitionsAsync(
         TenantConfig tenant, string accessToken, long portfolioCompanyId, CancellationToken ct)
     {
-        return GetAsync<List<PortfolioMetricDefinitionResponse>>(
+        return PipelineClient.GetAsync<List<PortfolioMetricDefinitionResponse>>(
             tenant, accessToken, Route(CliApiRoutes.PortfolioCompanyMetrics, portfolioCompanyId), ct);
     }
 
     public static Task<PortalApiResult<List<PortfolioScenarioResponse>>> GetScenariosAsync(
         TenantConfig tenant, string accessToken, long portfolioCompanyId, CancellationToken ct)
     {
-        return GetAsync<List<PortfolioScenarioResponse>>(
+        return PipelineClient.GetAsync<List<PortfolioScenarioResponse>>(
             tenant, accessToken, Route(CliApiRoutes.PortfolioCompanyScenarios, portfolioCompanyId), ct);
     }
 
@@ -39,7 +39,7 @@ internal static class PortfolioMetricUploadClient
             ("scenario", scenario),
             ("fromDate", FormatDate(fromDate)),
             ("untilDate", FormatDate(untilDate)));
-        return GetAsync<PortfolioMetricValuesResponse>(tenant, accessToken, path, ct);
+        return PipelineClient.GetAsync<PortfolioMetricValuesResponse>(tenant, accessToken, path, ct);
     }
 
     public static Task<PortalApiResult<PortfolioMetricSnapshotResponse>> GetMetricSnapshotAsync(
@@ -52,7 +52,7 @@ internal static class PortfolioMetricUploadClient
             ("date", FormatDate(date)),
             ("fromDate", FormatDate(fromDate)),
             ("untilDate", FormatDate(untilDate)));
-        return GetAsync<PortfolioMetricSnapshotResponse>(tenant, accessToken, path, ct);
+        return PipelineClient.GetAsync<PortfolioMetricSnapshotResponse>(tenant, accessToken, path, ct);
     }
 
     public static Task<PortalApiResult<PortfolioMetricSetResponse>> SetMetricValueAsync(
@@ -101,13 +101,6 @@ internal static class PortfolioMetricUploadClient
     }
 
     private static string? FormatDate(DateOnly? date) => date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-
-    private static async Task<PortalApiResult<T>> GetAsync<T>(TenantConfig tenant, string accessToken, string path, CancellationToken ct)
-    {
-        using var api = new PortalApiClient(tenant, accessToken);
-        using var response = await api.GetAsync(path, ct);
-        return await PipelineClient.ReadResponseAsync<T>(response, ct);
-    }
 
     private static async Task<PortalApiResult<T>> PostAsync<T>(
         TenantConfig tenant, string accessToken, string path, HttpContent content, CancellationToken ct)
